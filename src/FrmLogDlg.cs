@@ -127,6 +127,28 @@ namespace calvotec
             this.RefreshLog();
         }
 
+        private void MnuItmCopy_Click(object sender, EventArgs e)
+        {
+            this.LogBrowser.Document.ExecCommand("Copy", false, null);
+        }
+
+        private void MnuItmSelectAll_Click(object sender, EventArgs e)
+        {
+            this.LogBrowser.Document.ExecCommand("SelectAll", false, null);
+        }
+
+        private void MnuItmPrint_Click(object sender, EventArgs e)
+        {
+            this.LogBrowser.ShowPrintDialog();
+        }
+
+        private void LogBrowser_DocumentComplete(object sender, WebBrowserDocumentCompletedEventArgs e)
+        {
+            // Scrolls the loaded page to its end, so the newest entries are in view.
+            HtmlDocument document = this.LogBrowser.Document;
+            document.Window.ScrollTo(0, document.Body.ScrollRectangle.Height);
+        }
+
         private void TxtSearch_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Return)
@@ -246,6 +268,14 @@ namespace calvotec
             builder.Insert(0, "<HTML><BODY><CODE><FONT STYLE=\"font-size: 9pt\">\n");
             builder.Append("\n</FONT></CODE></BODY></HTML>");
             return builder.ToString();
+        }
+
+        /// <summary>
+        /// Reads the log file again and shows it as a page.
+        /// </summary>
+        public void RefreshLog()
+        {
+            this.LogBrowser.DocumentText = this.ReadFmtLogData();
         }
 
         public string LogFileName
