@@ -165,9 +165,9 @@ namespace calvotec
 
         private void TxtSearch_Changed(object sender, EventArgs e)
         {
-            // The stored term is trimmed and has `<` and `>` escaped, so pressing Enter with only
-            // spaces entered does not refresh.
-            this.m_SSearchExpr = this.TxtSearchExpr.Text.Trim().Replace("<", "&lt;").Replace(">", "&gt;");
+            // The stored term is trimmed, so pressing Enter with only spaces entered does not
+            // refresh. `<` and `>` become the same placeholders that ReadFmtLogData writes for them.
+            this.m_SSearchExpr = this.TxtSearchExpr.Text.Trim().Replace("<", Convert.ToString(Convert.ToChar(0xe0f3))).Replace(">", Convert.ToString(Convert.ToChar(0xe0f4)));
         }
 
         /// <summary>
@@ -186,15 +186,15 @@ namespace calvotec
             StreamReader reader = null;
             string str3 = string.Empty;
             FileStream stream = null;
-            char ch = Convert.ToChar(0xf3);
-            char ch2 = Convert.ToChar(0xf4);
-            char ch3 = Convert.ToChar(0xf5);
-            char ch4 = Convert.ToChar(0xf6);
-            char ch5 = Convert.ToChar(0xf7);
-            char ch6 = Convert.ToChar(0xf8);
-            char ch7 = Convert.ToChar(0xf9);
-            char ch8 = Convert.ToChar(250);
-            char ch9 = Convert.ToChar(0xfb);
+            char ch = Convert.ToChar(0xe0f3);
+            char ch2 = Convert.ToChar(0xe0f4);
+            char ch3 = Convert.ToChar(0xe0f5);
+            char ch4 = Convert.ToChar(0xe0f6);
+            char ch5 = Convert.ToChar(0xe0f7);
+            char ch6 = Convert.ToChar(0xe0f8);
+            char ch7 = Convert.ToChar(0xe0f9);
+            char ch8 = Convert.ToChar(0xe0fa);
+            char ch9 = Convert.ToChar(0xe0fb);
             // FileShare.ReadWrite lets the file be opened while another writer still holds it open
             // for writing.
             stream = new FileStream(this.m_SLogFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -257,7 +257,7 @@ namespace calvotec
             builder.Replace(Convert.ToString(ch), "&lt;");
             builder.Replace(Convert.ToString(ch2), "&gt;");
             // The heading closes the open CODE block and reopens it afterwards, matching the CODE
-            // opened by the prefix at line 216.
+            // opened by the prefix that builder.Insert adds below.
             builder.Replace(Convert.ToString(ch3), "</CODE><H3>");
             builder.Replace(Convert.ToString(ch4), "</H3><CODE>");
             builder.Replace(Convert.ToString(ch5), "<BR>\n");

@@ -54,6 +54,9 @@ namespace calvotec.Tests
             Assert.Contains("</CODE><H3>2026-12-02</H3><CODE>08:15:00 <FONT COLOR=\"#FBB117\">Low memory</FONT><BR>\n" +
                 "08:16:00 Plain line<BR>\n", page);
             Assert.DoesNotContain("<tag>", page);
+
+            // Letters such as ó and ú are log text, not markup.
+            Assert.Contains("09:00:00 <FONT COLOR=\"#F62817\">Conexión perdida, menú</FONT><BR>\n", Page(this.Open("2026-12-03 09:00:00 E [app] Conexión perdida, menú\n")));
         }
 
         [Fact]
@@ -66,6 +69,9 @@ namespace calvotec.Tests
             string page = Page(dialog);
             Assert.Contains(Highlight + "Disk</FONT></B> failed", page);
             Assert.Single(Regex.Matches(page, Regex.Escape(Highlight)));
+
+            dialog.Controls["TxtSearchExpr"].Text = "<tag>";
+            Assert.Contains(Highlight + "&lt;tag&gt;</FONT></B> here", Page(dialog));
 
             dialog.Controls["TxtSearchExpr"].Text = "   ";
             Assert.DoesNotContain(Highlight, Page(dialog));
