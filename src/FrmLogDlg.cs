@@ -223,7 +223,7 @@ namespace calvotec
                         }
                         s = str.Substring(11, 9);
                         ch10 = str[20];
-                        lineSeverity = Module1.hj((sbyte) Convert.ToByte(ch10));
+                        lineSeverity = Module1.ParseSeverity((sbyte) Convert.ToByte(ch10));
                         str = str.Substring(0x1c);
                     }
                     LogSeverity severity = lineSeverity;

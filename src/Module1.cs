@@ -17,7 +17,7 @@ namespace calvotec
         /// Maps the severity character at column 20 of a full log line: `E` is an error, `W` a
         /// warning, and any other character neither.
         /// </summary>
-        internal static LogSeverity hj(sbyte severityChar)
+        internal static LogSeverity ParseSeverity(sbyte severityChar)
         {
             if (severityChar == (sbyte) 'E')
             {
