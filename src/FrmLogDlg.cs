@@ -167,34 +167,34 @@ namespace calvotec
         {
             // The stored term is trimmed, so pressing Enter with only spaces entered does not
             // refresh. `<` and `>` become the same placeholders that ReadFmtLogData writes for them.
-            this.m_SSearchExpr = this.TxtSearchExpr.Text.Trim().Replace("<", Convert.ToString(Convert.ToChar(0xe0f3))).Replace(">", Convert.ToString(Convert.ToChar(0xe0f4)));
+            this.m_SSearchExpr = this.TxtSearchExpr.Text.Trim().Replace("<", "\ue0f3").Replace(">", "\ue0f4");
         }
 
         /// <summary>
         /// Builds the HTML page from the log. Log text is never turned into markup directly: `&lt;`
         /// and `&gt;` from the file, heading marks, colour spans and line breaks are first written
-        /// as the placeholder characters `ch` to `ch9`. Only after the search highlight is applied
+        /// as placeholders `lessThan` to `warningEnd`. Only after the search highlight is applied
         /// are the placeholders expanded into tags. The highlight therefore works on log text, not
         /// on tag text.
         /// </summary>
         private string ReadFmtLogData()
         {
             LogSeverity lineSeverity = default(LogSeverity);
-            string str;
+            string line;
             StringBuilder builder = new StringBuilder();
-            string s = null;
+            string time = null;
             StreamReader reader = null;
-            string str3 = string.Empty;
+            string date = string.Empty;
             FileStream stream = null;
-            char ch = Convert.ToChar(0xe0f3);
-            char ch2 = Convert.ToChar(0xe0f4);
-            char ch3 = Convert.ToChar(0xe0f5);
-            char ch4 = Convert.ToChar(0xe0f6);
-            char ch5 = Convert.ToChar(0xe0f7);
-            char ch6 = Convert.ToChar(0xe0f8);
-            char ch7 = Convert.ToChar(0xe0f9);
-            char ch8 = Convert.ToChar(0xe0fa);
-            char ch9 = Convert.ToChar(0xe0fb);
+            char lessThan = '\ue0f3';
+            char greaterThan = '\ue0f4';
+            char headingStart = '\ue0f5';
+            char headingEnd = '\ue0f6';
+            char lineBreak = '\ue0f7';
+            char errorStart = '\ue0f8';
+            char errorEnd = '\ue0f9';
+            char warningStart = '\ue0fa';
+            char warningEnd = '\ue0fb';
             // FileShare.ReadWrite lets the file be opened while another writer still holds it open
             // for writing.
             stream = new FileStream(this.m_SLogFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -203,43 +203,41 @@ namespace calvotec
             {
                 while (reader.Peek() >= 0)
                 {
-                    char ch10;
                     // Angle brackets are swapped for placeholders before any parsing, so the fixed
                     // column offsets below still line up.
-                    str = reader.ReadLine().Replace("<", Convert.ToString(ch)).Replace(">", Convert.ToString(ch2));
+                    line = reader.ReadLine().Replace("<", Convert.ToString(lessThan)).Replace(">", Convert.ToString(greaterThan));
                     // A line of 29 or more characters is treated as a full entry: the date is in
-                    // columns 0 to 9, `s` in columns 11 to 19, the severity character at column
+                    // columns 0 to 9, `time` in columns 11 to 19, the severity character at column
                     // 20, and the message from column 28 on. Shorter lines keep the previous
-                    // line's `s` and `lineSeverity`, so they are styled like the entry before
+                    // line's `time` and `lineSeverity`, so they are styled like the entry before
                     // them.
-                    if (str.Length >= 29)
+                    if (line.Length >= 29)
                     {
                         // A date heading is emitted only when the date changes, so consecutive
                         // entries from the same day share one heading.
-                        if (str3.CompareTo(str.Substring(0, 10)) != 0)
+                        if (date.CompareTo(line.Substring(0, 10)) != 0)
                         {
-                            str3 = str.Substring(0, 10);
-                            builder.Append(string.Concat(new object[] { ch3, str3, ch4 }));
+                            date = line.Substring(0, 10);
+                            builder.Append(headingStart + date + headingEnd);
                         }
-                        s = str.Substring(11, 9);
-                        ch10 = str[20];
-                        lineSeverity = Module1.ParseSeverity((sbyte) Convert.ToByte(ch10));
-                        str = str.Substring(0x1c);
+                        time = line.Substring(11, 9);
+                        lineSeverity = Module1.ParseSeverity((sbyte) Convert.ToByte(line[20]));
+                        line = line.Substring(28);
                     }
                     LogSeverity severity = lineSeverity;
                     if (severity == LogSeverity.Error)
                     {
-                        builder.Append(string.Concat(new object[] { s, ch6, str, ch7, ch5 }));
+                        builder.Append(time + errorStart + line + errorEnd + lineBreak);
                     }
                     else
                     {
                         if (severity != LogSeverity.Warning)
                         {
-                            builder.Append(string.Concat(new object[] { s, str, ch5 }));
+                            builder.Append(time + line + lineBreak);
                             // Lines that are neither error nor warning get no colour placeholders.
                             continue;
                         }
-                        builder.Append(string.Concat(new object[] { s, ch8, str, ch9, ch5 }));
+                        builder.Append(time + warningStart + line + warningEnd + lineBreak);
                     }
                 }
             }
@@ -254,17 +252,17 @@ namespace calvotec
                 // split a generated tag. The match is case-sensitive.
                 builder.Replace(this.m_SSearchExpr, "<B><FONT COLOR=\"#348017\">" + this.m_SSearchExpr + "</FONT></B>");
             }
-            builder.Replace(Convert.ToString(ch), "&lt;");
-            builder.Replace(Convert.ToString(ch2), "&gt;");
+            builder.Replace(Convert.ToString(lessThan), "&lt;");
+            builder.Replace(Convert.ToString(greaterThan), "&gt;");
             // The heading closes the open CODE block and reopens it afterwards, matching the CODE
             // opened by the prefix that builder.Insert adds below.
-            builder.Replace(Convert.ToString(ch3), "</CODE><H3>");
-            builder.Replace(Convert.ToString(ch4), "</H3><CODE>");
-            builder.Replace(Convert.ToString(ch5), "<BR>\n");
-            builder.Replace(Convert.ToString(ch6), "<FONT COLOR=\"#F62817\">");
-            builder.Replace(Convert.ToString(ch7), "</FONT>");
-            builder.Replace(Convert.ToString(ch8), "<FONT COLOR=\"#FBB117\">");
-            builder.Replace(Convert.ToString(ch9), "</FONT>");
+            builder.Replace(Convert.ToString(headingStart), "</CODE><H3>");
+            builder.Replace(Convert.ToString(headingEnd), "</H3><CODE>");
+            builder.Replace(Convert.ToString(lineBreak), "<BR>\n");
+            builder.Replace(Convert.ToString(errorStart), "<FONT COLOR=\"#F62817\">");
+            builder.Replace(Convert.ToString(errorEnd), "</FONT>");
+            builder.Replace(Convert.ToString(warningStart), "<FONT COLOR=\"#FBB117\">");
+            builder.Replace(Convert.ToString(warningEnd), "</FONT>");
             builder.Insert(0, "<HTML><BODY><CODE><FONT STYLE=\"font-size: 9pt\">\n");
             builder.Append("\n</FONT></CODE></BODY></HTML>");
             return builder.ToString();
