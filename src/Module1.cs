@@ -19,11 +19,11 @@ namespace calvotec
         /// </summary>
         internal static LogSeverity ParseSeverity(sbyte severityChar)
         {
-            if (severityChar == (sbyte) 'E')
+            if (severityChar == 'E')
             {
                 return LogSeverity.Error;
             }
-            if (severityChar == (sbyte) 'W')
+            if (severityChar == 'W')
             {
                 return LogSeverity.Warning;
             }
